@@ -5,8 +5,8 @@
 #           with a second key "other" beside it.
 # Then: SOFTHSM2_CONF=$1/softhsm2.conf, driver /usr/lib/softhsm/libsofthsm2.so.
 set -e
+mkdir -p "$1/tokens"
 d=$(realpath "$1")
-mkdir -p "$d/tokens"
 echo "directories.tokendir = $d/tokens" > "$d/softhsm2.conf"
 export SOFTHSM2_CONF="$d/softhsm2.conf"
 
