@@ -449,6 +449,12 @@ public class Pkcs11Manager : IDisposable
                 {
                     Log.Debug("PKCS#11: user already logged in, continuing");
                 }
+                catch
+                {
+                    // A failed login disposes the session it opened, which closes it on the token.
+                    session.Dispose();
+                    throw;
+                }
 
                 _active = new ActiveContext
                 {

@@ -1,3 +1,5 @@
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -54,6 +56,16 @@ public class Pkcs11ManagerTests
         var noSlot = new TokenCertInfo { Cert = cert.Cert, LibraryPath = SoftHsm.Module, SlotId = 4711 };
         Assert.False(manager.TryLogin(noSlot, SoftHsm.Pin, out error));
         Assert.Equal("Slot bulunamadı. SlotId=4711", error);
+
+        // The wrong PIN left no session open, so a login through a session of our own ends when
+        // that session, the token's last, closes.
+        var factories = new Pkcs11InteropFactories();
+        using var library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, SoftHsm.Module, AppType.SingleThreaded);
+        var slot = library.GetSlotList(SlotsType.WithTokenPresent).Single(s => s.SlotId == cert.SlotId);
+        using (var session = slot.OpenSession(SessionType.ReadOnly))
+            session.Login(CKU.CKU_USER, SoftHsm.Pin);
+        using (var session = slot.OpenSession(SessionType.ReadOnly))
+            Assert.Equal(CKS.CKS_RO_PUBLIC_SESSION, session.GetSessionInfo().State);
     }
 
     [Fact]
