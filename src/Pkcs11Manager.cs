@@ -171,117 +171,120 @@ public class Pkcs11Manager : IDisposable
     /// </summary>
     public IEnumerable<TokenCertInfo> ListTokenCertificates()
     {
-        var result = new List<TokenCertInfo>();
-        var dedup = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-        foreach (var mod in _modules)
+        lock (_sync)
         {
-            List<ISlot> slots;
-            try
+            var result = new List<TokenCertInfo>();
+            var dedup = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+            foreach (var mod in _modules)
             {
-                // Unlike SafeGetSlots, an empty WithTokenPresent list is not retried here. Only an
-                // exception triggers the fallback, and every slot is still filtered by
-                // SlotHasToken.
-                slots = mod.Lib.GetSlotList(SlotsType.WithTokenPresent);
-                Log.Debug("Slot list alındı (WithTokenPresent). Modül={Path} SlotCount={Count}", mod.Path, slots.Count);
-            }
-            catch (Exception ex1)
-            {
-                Log.Debug(ex1, "WithTokenPresent slot list alınamadı, fallback WithOrWithoutTokenPresent deneniyor. Modül={Path}", mod.Path);
+                List<ISlot> slots;
                 try
                 {
-                    slots = mod.Lib.GetSlotList(SlotsType.WithOrWithoutTokenPresent);
-                    Log.Debug("Slot list alındı (WithOrWithoutTokenPresent). Modül={Path} SlotCount={Count}", mod.Path, slots.Count);
+                    // Unlike SafeGetSlots, an empty WithTokenPresent list is not retried here. Only an
+                    // exception triggers the fallback, and every slot is still filtered by
+                    // SlotHasToken.
+                    slots = mod.Lib.GetSlotList(SlotsType.WithTokenPresent);
+                    Log.Debug("Slot list alındı (WithTokenPresent). Modül={Path} SlotCount={Count}", mod.Path, slots.Count);
                 }
-                catch (Exception ex2)
+                catch (Exception ex1)
                 {
-                    Log.Warning(ex2, "GetSlotList hata. Modül={Path}", mod.Path);
-                    continue;
-                }
-            }
-
-            foreach (var slot in slots)
-            {
-                if (!SlotHasToken(slot)) continue;
-
-                string? serial = null, label = null, manufacturer = null, model = null;
-
-                try
-                {
-                    var ti = slot.GetTokenInfo();
-                    serial = TrimPkcs11(ti.SerialNumber);
-                    label = TrimPkcs11(ti.Label);
-                    manufacturer = TrimPkcs11(ti.ManufacturerId);
-                    model = TrimPkcs11(ti.Model);
-                }
-                catch (Exception ex)
-                {
-                    Log.Debug(ex, "TokenInfo alınamadı. SlotId={SlotId} Modül={Path}", slot.SlotId, mod.Path);
-                }
-
-                // The session is disposed at the end of each slot iteration, including when
-                // `continue` is used. A slot whose session cannot be opened is skipped.
-                using var session = SafeOpenSession(slot);
-                if (session == null) continue;
-
-                bool foundAny = false;
-
-                // --- A) CKO_CERTIFICATE ---
-                try
-                {
-                    var attrs = new List<IObjectAttribute>
+                    Log.Debug(ex1, "WithTokenPresent slot list alınamadı, fallback WithOrWithoutTokenPresent deneniyor. Modül={Path}", mod.Path);
+                    try
                     {
-                        _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)
-                    };
-                    var handles = session.FindAllObjects(attrs);
-
-                    foreach (var obj in handles)
+                        slots = mod.Lib.GetSlotList(SlotsType.WithOrWithoutTokenPresent);
+                        Log.Debug("Slot list alındı (WithOrWithoutTokenPresent). Modül={Path} SlotCount={Count}", mod.Path, slots.Count);
+                    }
+                    catch (Exception ex2)
                     {
-                        var info = TryReadCertFromObject(session, obj, mod.Path, slot.SlotId, serial, label, manufacturer, model);
-                        if (info == null) continue;
-
-                        foundAny = true;
-                        // UniqueCertId deduplicates case-insensitively across all modules and
-                        // slots. The first occurrence wins, which keeps the module and slot of the
-                        // earliest listed module.
-                        if (dedup.Add(info.UniqueCertId))
-                            result.Add(info);
+                        Log.Warning(ex2, "GetSlotList hata. Modül={Path}", mod.Path);
+                        continue;
                     }
                 }
-                catch (Exception ex)
+
+                foreach (var slot in slots)
                 {
-                    Log.Debug(ex, "CKO_CERTIFICATE enumerate hata. SlotId={SlotId} Modül={Path}", slot.SlotId, mod.Path);
-                }
+                    if (!SlotHasToken(slot)) continue;
 
-                // The CKO_DATA scan runs only when no certificate object on this slot parsed
-                // successfully, not merely when none were found.
-                if (foundAny) continue;
+                    string? serial = null, label = null, manufacturer = null, model = null;
 
-                // --- B) CKO_DATA fallback (bazı sürücüler/applet'ler cert'i DATA object olarak saklar) ---
-                try
-                {
-                    var attrs = new List<IObjectAttribute>
+                    try
                     {
-                        _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA)
-                    };
-                    var handles = session.FindAllObjects(attrs);
-
-                    foreach (var obj in handles)
+                        var ti = slot.GetTokenInfo();
+                        serial = TrimPkcs11(ti.SerialNumber);
+                        label = TrimPkcs11(ti.Label);
+                        manufacturer = TrimPkcs11(ti.ManufacturerId);
+                        model = TrimPkcs11(ti.Model);
+                    }
+                    catch (Exception ex)
                     {
-                        var info = TryReadCertFromDataObject(session, obj, mod.Path, slot.SlotId, serial, label, manufacturer, model);
-                        if (info == null) continue;
-                        if (dedup.Add(info.UniqueCertId))
-                            result.Add(info);
+                        Log.Debug(ex, "TokenInfo alınamadı. SlotId={SlotId} Modül={Path}", slot.SlotId, mod.Path);
+                    }
+
+                    // The session is disposed at the end of each slot iteration, including when
+                    // `continue` is used. A slot whose session cannot be opened is skipped.
+                    using var session = SafeOpenSession(slot);
+                    if (session == null) continue;
+
+                    bool foundAny = false;
+
+                    // --- A) CKO_CERTIFICATE ---
+                    try
+                    {
+                        var attrs = new List<IObjectAttribute>
+                        {
+                            _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE)
+                        };
+                        var handles = session.FindAllObjects(attrs);
+
+                        foreach (var obj in handles)
+                        {
+                            var info = TryReadCertFromObject(session, obj, mod.Path, slot.SlotId, serial, label, manufacturer, model);
+                            if (info == null) continue;
+
+                            foundAny = true;
+                            // UniqueCertId deduplicates case-insensitively across all modules and
+                            // slots. The first occurrence wins, which keeps the module and slot of the
+                            // earliest listed module.
+                            if (dedup.Add(info.UniqueCertId))
+                                result.Add(info);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Debug(ex, "CKO_CERTIFICATE enumerate hata. SlotId={SlotId} Modül={Path}", slot.SlotId, mod.Path);
+                    }
+
+                    // The CKO_DATA scan runs only when no certificate object on this slot parsed
+                    // successfully, not merely when none were found.
+                    if (foundAny) continue;
+
+                    // --- B) CKO_DATA fallback (bazı sürücüler/applet'ler cert'i DATA object olarak saklar) ---
+                    try
+                    {
+                        var attrs = new List<IObjectAttribute>
+                        {
+                            _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_DATA)
+                        };
+                        var handles = session.FindAllObjects(attrs);
+
+                        foreach (var obj in handles)
+                        {
+                            var info = TryReadCertFromDataObject(session, obj, mod.Path, slot.SlotId, serial, label, manufacturer, model);
+                            if (info == null) continue;
+                            if (dedup.Add(info.UniqueCertId))
+                                result.Add(info);
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Debug(ex, "CKO_DATA fallback enumerate hata. SlotId={SlotId} Modül={Path}", slot.SlotId, mod.Path);
                     }
                 }
-                catch (Exception ex)
-                {
-                    Log.Debug(ex, "CKO_DATA fallback enumerate hata. SlotId={SlotId} Modül={Path}", slot.SlotId, mod.Path);
-                }
             }
+
+            return result;
         }
-
-        return result;
     }
 
     private ISession? SafeOpenSession(ISlot slot)
