@@ -72,7 +72,7 @@ namespace WelmeRel
         /// </summary>
         private static Bitmap GetIconBitmap(IconChar iconChar, int size, Color color)
         {
-            var icon = new IconPictureBox();
+            using var icon = new IconPictureBox();
             icon.IconChar = iconChar;
             icon.IconColor = color;
             icon.IconSize = size;
