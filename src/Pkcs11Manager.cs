@@ -590,7 +590,7 @@ public class Pkcs11Manager : IDisposable
 
             // This is reached only when the card lists none of the RSA PKCS#1 v1.5 mechanisms
             // tried above.
-            throw new System.NotSupportedException("Kart gerekli RSA PKCS#1 v1.5 mekanizmalarını desteklemiyor.");
+            throw new NotSupportedException("Kart gerekli RSA PKCS#1 v1.5 mekanizmalarını desteklemiyor.");
         }
     }
 
