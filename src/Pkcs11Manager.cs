@@ -628,10 +628,10 @@ public class Pkcs11Manager : IDisposable
             _factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
             _factories.ObjectAttributeFactory.Create(CKA.CKA_SIGN, true)
         };
-        var fh = session.FindAllObjects(fallback);
+        var fallbackHandles = session.FindAllObjects(fallback);
         // The fallback accepts only a single signing key. With two or more, the choice would be
         // ambiguous, so the method throws instead of picking one.
-        if (fh is { Count: 1 }) return fh[0];
+        if (fallbackHandles is { Count: 1 }) return fallbackHandles[0];
 
         throw new Exception("Private key bulunamadı (CKA_ID/CKA_LABEL eşleşmedi).");
     }
